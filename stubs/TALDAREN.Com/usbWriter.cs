@@ -27,14 +27,16 @@ namespace TALDAREN.Com
 
         public void findTargetDevice()
         {
-            string serial = Environment.GetEnvironmentVariable("TALDAREN_ICE");
-            if (string.IsNullOrEmpty(serial))
+            string setting = Environment.GetEnvironmentVariable("TALDAREN_ICE");
+            if (string.IsNullOrEmpty(setting))
             {
                 emulator = null;
+                return;
             }
-            else if ((emulator == null) || (emulator.Serial != ushort.Parse(serial)))
+            ushort serial = ushort.Parse(setting);
+            if ((emulator == null) || (emulator.Serial != serial))
             {
-                emulator = new Emulator(ushort.Parse(serial));
+                emulator = new Emulator(serial);
             }
         }
 
