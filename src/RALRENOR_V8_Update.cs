@@ -332,6 +332,7 @@ namespace RALRENOR
         {
             byte[] buffer = new byte[0x40];
             int i = 0;
+            this.button2.Enabled = false;
             if (_taldaren51sim.isDeviceAttached)
             {
                 buffer[1] = 3;
@@ -346,6 +347,7 @@ namespace RALRENOR
                 if (i > 0x3e8)
                 {
                     MessageBox.Show("仿真器超时", "仿真器超时", MessageBoxButtons.OK);
+                    this.button2.Enabled = true;
                     return;
                 }
             }
@@ -357,6 +359,7 @@ namespace RALRENOR
             {
                 MessageBox.Show("升级错误", "升级错误", MessageBoxButtons.OK);
             }
+            this.button2.Enabled = true;
         }
 
         private void button3_Click(object sender, EventArgs e)

@@ -77,6 +77,13 @@ public class FormUpdateTests
             Assert.Equal("升级完成", Click(form, "button2"));
             Assert.Equal(100, ((ProgressBar)form.Controls["progressBar1"]).Value);
             Assert.Equal("升级完成", Click(form, "button2"));
+            // A click on 升级 while the update runs starts no second update.
+            Timer again = new Timer { Interval = 1 };
+            again.Tick += (sender, e) => { again.Stop(); ((Button)form.Controls["button2"]).PerformClick(); };
+            again.Start();
+            System.Threading.Thread.Sleep(20);
+            Assert.Equal("升级完成", Click(form, "button2"));
+            again.Dispose();
         }
     }
 
