@@ -228,11 +228,11 @@ namespace RALRENOR
 
         private void Code_Update(byte[] code)
         {
-            byte[] buffer = new byte[0x400];
-            byte page = 12;
+            byte[] buffer = new byte[PAGESIZE];
+            byte page = STARTPAGE;
             int srcIndex = 0;
-            int num4 = code.Length / 0x400;
-            if ((code.Length % 0x400) > 0)
+            int num4 = code.Length / PAGESIZE;
+            if ((code.Length % PAGESIZE) > 0)
             {
                 num4++;
             }
@@ -260,11 +260,11 @@ namespace RALRENOR
             program[0x23] = (byte)(codelen >> 0x18);
             while (program.Length > srcIndex)
             {
-                if ((program.Length - srcIndex) > 0x400)
+                if ((program.Length - srcIndex) > PAGESIZE)
                 {
-                    Array.Resize<byte>(ref buffer, 0x400);
-                    Array.ConstrainedCopy(program, srcIndex, buffer, 0, 0x400);
-                    srcIndex += 0x400;
+                    Array.Resize<byte>(ref buffer, PAGESIZE);
+                    Array.ConstrainedCopy(program, srcIndex, buffer, 0, PAGESIZE);
+                    srcIndex += PAGESIZE;
                 }
                 else
                 {
