@@ -41,16 +41,16 @@ namespace RALRENOR
         private bool EraseCodePage(byte page)
         {
             byte[] buffer = new byte[0x40];
-            byte[] buffer2 = new byte[0x40];
+            byte[] inFrame = new byte[0x40];
             buffer[1] = 10;
             buffer[2] = page;
             buffer[0] = 3;
             _cmsbootsim.WRITE_Frame(buffer);
-            if (_cmsbootsim.Read_Frame(ref buffer2) != 0)
+            if (_cmsbootsim.Read_Frame(ref inFrame) != 0)
             {
                 return false;
             }
-            if ((buffer2[1] != 0) || (buffer2[2] != 2))
+            if ((inFrame[1] != 0) || (inFrame[2] != 2))
             {
                 return false;
             }
@@ -131,7 +131,7 @@ namespace RALRENOR
 
         private void CalculateCRC(ref uint data, ref uint CRC)
         {
-            uint num = 0x80000000;
+            uint mask = 0x80000000;
             for (int i = 0; i < 0x20; i++)
             {
                 if ((CRC & 0x80000000) > 0)
@@ -143,35 +143,35 @@ namespace RALRENOR
                 {
                     CRC = CRC << 1;
                 }
-                if ((data & num) > 0)
+                if ((data & mask) > 0)
                 {
                     CRC ^= POLYNOMIAL;
                 }
-                num = num >> 1;
+                mask = mask >> 1;
             }
         }
 
         public uint GetCRC32(byte[] code)
         {
             uint data = 0;
-            int num2 = 0;
+            int i = 0;
             uint CRC = uint.MaxValue;
             List<byte> list = new List<byte>(code);
-            int num3 = 4 - (list.Count % 4);
-            if ((num3 > 0) && (num3 < 4))
+            int padding = 4 - (list.Count % 4);
+            if ((padding > 0) && (padding < 4))
             {
-                for (num2 = 0; num2 < num3; num2++)
+                for (i = 0; i < padding; i++)
                 {
                     list.Add(0xff);
                 }
             }
-            for (num2 = 0; num2 < list.Count; num2++)
+            for (i = 0; i < list.Count; i++)
             {
-                if (((num2 * 4) + 3) >= list.Count)
+                if (((i * 4) + 3) >= list.Count)
                 {
                     break;
                 }
-                data = (uint)((list[num2 * 4] + (list[(num2 * 4) + 1] << 8)) + (list[(num2 * 4) + 2] << 0x10)) + ((uint)(list[(num2 * 4) + 3] << 0x18));
+                data = (uint)((list[i * 4] + (list[(i * 4) + 1] << 8)) + (list[(i * 4) + 2] << 0x10)) + ((uint)(list[(i * 4) + 3] << 0x18));
                 this.CalculateCRC(ref data, ref CRC);
             }
             return CRC;
@@ -182,13 +182,13 @@ namespace RALRENOR
             byte[] frame = new byte[0x40];
             byte[] inFrame = new byte[0x40];
             uint crc32 = this.GetCRC32(code);
-            int num2 = code.Length;
-            int num3 = 4 - (code.Length % 4);
-            if ((num3 > 0) && (num3 < 4))
+            int length = code.Length;
+            int padding = 4 - (code.Length % 4);
+            if ((padding > 0) && (padding < 4))
             {
-                for (int i = 0; i < num3; i++)
+                for (int i = 0; i < padding; i++)
                 {
-                    num2++;
+                    length++;
                 }
             }
             frame[1] = 13;
@@ -196,10 +196,10 @@ namespace RALRENOR
             frame[3] = 0x30;
             frame[4] = 0;
             frame[5] = 8;
-            frame[6] = (byte)num2;
-            frame[7] = (byte)(num2 >> 8);
-            frame[8] = (byte)(num2 >> 0x10);
-            frame[9] = (byte)(num2 >> 0x18);
+            frame[6] = (byte)length;
+            frame[7] = (byte)(length >> 8);
+            frame[8] = (byte)(length >> 0x10);
+            frame[9] = (byte)(length >> 0x18);
             frame[10] = (byte)crc32;
             frame[11] = (byte)(crc32 >> 8);
             frame[12] = (byte)(crc32 >> 0x10);
@@ -214,12 +214,12 @@ namespace RALRENOR
             {
                 return false;
             }
-            byte[] buffer3 = new byte[8];
+            byte[] lengthAndCrc = new byte[8];
             for (int j = 0; j < 8; j++)
             {
-                buffer3[j] = frame[6 + j];
+                lengthAndCrc[j] = frame[6 + j];
             }
-            if (this.WriteCodePage(buffer3, 0x3f))
+            if (this.WriteCodePage(lengthAndCrc, 0x3f))
             {
                 return true;
             }
@@ -231,20 +231,20 @@ namespace RALRENOR
             byte[] buffer = new byte[PAGESIZE];
             byte page = STARTPAGE;
             int srcIndex = 0;
-            int num4 = code.Length / PAGESIZE;
+            int pageCount = code.Length / PAGESIZE;
             if ((code.Length % PAGESIZE) > 0)
             {
-                num4++;
+                pageCount++;
             }
-            uint num5 = 0;
+            uint pagesWritten = 0;
             byte[] frame = new byte[0x40];
             byte[] program = code;
             uint codelen = (uint)code.Length;
             uint crc32 = this.GetCRC32(program);
-            int num8 = 4 - (program.Length % 4);
-            if ((num8 > 0) && (num8 < 4))
+            int padding = 4 - (program.Length % 4);
+            if ((padding > 0) && (padding < 4))
             {
-                for (int i = 0; i < num8; i++)
+                for (int i = 0; i < padding; i++)
                 {
                     codelen++;
                 }
@@ -277,8 +277,8 @@ namespace RALRENOR
                     MessageBox.Show("升级错误", "升级错误", MessageBoxButtons.OK);
                     return;
                 }
-                num5++;
-                this.progressBar1.Value = ((int)((num5 * 100L) / ((long)num4))) * 1;
+                pagesWritten++;
+                this.progressBar1.Value = ((int)((pagesWritten * 100L) / ((long)pageCount))) * 1;
                 Application.DoEvents();
             }
             if (!this.VerifyCode(program))
@@ -299,14 +299,14 @@ namespace RALRENOR
 
         private string GetVerFromCode(byte[] code, int startaddr)
         {
-            int num = (code[startaddr + 1] * 0x100) + code[startaddr];
-            uint num2 = ((uint)num) % 0x1f;
-            uint num3 = ((uint)num) / 0x1f;
-            uint num4 = num3 % 12;
-            uint num5 = num3 / 12;
-            string str = num5.ToString("D2");
-            str = str + (num4 + 1).ToString("D2");
-            str = str + num2.ToString("D2");
+            int date = (code[startaddr + 1] * 0x100) + code[startaddr];
+            uint day = ((uint)date) % 0x1f;
+            uint months = ((uint)date) / 0x1f;
+            uint month = months % 12;
+            uint year = months / 12;
+            string str = year.ToString("D2");
+            str = str + (month + 1).ToString("D2");
+            str = str + day.ToString("D2");
             return string.Format(" V{0}.{1}-{2}", code[startaddr + 3].ToString(), code[startaddr + 2].ToString("D2"), str);
         }
 
@@ -399,8 +399,8 @@ namespace RALRENOR
         {
             if (_taldaren51sim.isDeviceAttached)
             {
-                string str = this.getsimver(_taldaren51sim);
-                this.lbHardwareStatus.Text = "TALDAREN ICE V8 For 51已连接" + str;
+                string version = this.getsimver(_taldaren51sim);
+                this.lbHardwareStatus.Text = "TALDAREN ICE V8 For 51已连接" + version;
                 this.lbHardwareID.Text = this.getsimnum(_taldaren51sim);
             }
             else if (_cmsbootsim.isDeviceAttached)
