@@ -278,7 +278,7 @@ namespace RALRENOR
                     return;
                 }
                 pagesWritten++;
-                this.progressBar1.Value = ((int)((pagesWritten * 100L) / ((long)pageCount))) * 1;
+                this.progressBar1.Value = (int)((pagesWritten * 100L) / pageCount);
                 Application.DoEvents();
             }
             if (!this.VerifyCode(program))
@@ -392,7 +392,7 @@ namespace RALRENOR
             {
                 return "错误";
             }
-            return (((inFrame[3] * 0x100) + inFrame[2])).ToString("D5");
+            return ((inFrame[3] * 0x100) + inFrame[2]).ToString("D5");
         }
 
         private void timer1_Tick(object sender, EventArgs e)
@@ -539,7 +539,7 @@ namespace RALRENOR
                     return null;
                 }
                 byte[] rawAssembly = new byte[stream.Length];
-                stream.Read(rawAssembly, 0, (int) rawAssembly.Length);
+                stream.Read(rawAssembly, 0, rawAssembly.Length);
                 return Assembly.Load(rawAssembly);
             }
         }
